@@ -222,7 +222,8 @@ internal sealed class MainForm : Form
         }
         catch (Exception error) when (
             error is System.Security.Cryptography.CryptographicException
-                or UnauthorizedAccessException)
+                or UnauthorizedAccessException
+                or NotImplementedException)
         {
             // Sin almacén de usuario no hay identidad para el TLS; la ventana
             // abre igual.
@@ -232,6 +233,14 @@ internal sealed class MainForm : Form
     }
 
     // ---- pintura -------------------------------------------------------
+
+    // Mono's Windows Forms lacks Control.LogicalToDeviceUnits (and DeviceDpi): logical pixels at
+    // 96 DPI to device pixels, at the screen's DPI, which is this form's.
+    private int LogicalToDeviceUnits(int value)
+    {
+        using var screen = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)Math.Round(value * screen.DpiX / 96.0);
+    }
 
     private static Button Flat(string text, Color back)
     {
