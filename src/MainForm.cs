@@ -225,8 +225,8 @@ internal sealed class MainForm : Form
                 or UnauthorizedAccessException
                 or NotImplementedException)
         {
-            // Sin almacén de usuario no hay identidad para el TLS; la ventana
-            // abre igual.
+            // Sin almacén de usuario, o bajo Mono, que no sabe crearla, no hay
+            // identidad para el TLS; la ventana abre igual.
             Log.Note("sin identidad para TLS: " + error.Message);
             identity = null;
         }
