@@ -133,7 +133,7 @@ internal sealed class Server
         var end = t.Run(first);
         current = null;
         t.Close();
-        Log.Note($"terminó {t.Name}: {end?.Message ?? "sin falla"}");
+        Log.Note($"terminó {t.Name}: {(t.Fault is null ? "sin falla" : end?.Message)}");
         Ended?.Invoke(t, end);
     }
 
