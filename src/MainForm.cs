@@ -235,11 +235,16 @@ internal sealed class MainForm : Form
     // ---- pintura -------------------------------------------------------
 
     // Mono's Windows Forms lacks Control.LogicalToDeviceUnits (and DeviceDpi): logical pixels at
-    // 96 DPI to device pixels, at the screen's DPI, which is this form's.
-    private int LogicalToDeviceUnits(int value)
+    // 96 DPI to device pixels, at the screen's DPI, which is this form's. Read once, like
+    // DeviceDpi, since Place runs at every mouse move while projecting.
+    private readonly float dpi = ScreenDpi();
+
+    private int LogicalToDeviceUnits(int value) => (int)Math.Round(value * dpi / 96.0);
+
+    private static float ScreenDpi()
     {
         using var screen = Graphics.FromHwnd(IntPtr.Zero);
-        return (int)Math.Round(value * screen.DpiX / 96.0);
+        return screen.DpiX;
     }
 
     private static Button Flat(string text, Color back)
