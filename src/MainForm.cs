@@ -72,7 +72,7 @@ internal sealed class MainForm : Form
         KeyPreview = true;
 
         waiting.Title = "EduShare Receptor";
-        waiting.Name_ = name;
+        waiting.MachineName = name;
         waiting.Font = Font;
         picture.Font = new Font("Segoe UI", 16f);
 

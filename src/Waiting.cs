@@ -39,7 +39,7 @@ internal sealed class Waiting : Control
         }
     }
 
-    public string Name_
+    public string MachineName
     {
         get => name;
         set
