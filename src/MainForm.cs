@@ -143,7 +143,7 @@ internal sealed class MainForm : Form
         };
 
         // The identity may be null; the window still opens.
-        X509Certificate2OrNull(out var identity);
+        IdentityOrNull(out var identity);
         server = new Server(identity)
         {
             Approve = Approve,
@@ -214,7 +214,7 @@ internal sealed class MainForm : Form
         Log.Note("receptor " + Program.Version + " abierto como " + name);
     }
 
-    private static void X509Certificate2OrNull(out X509Certificate2? identity)
+    private static void IdentityOrNull(out X509Certificate2? identity)
     {
         try
         {
