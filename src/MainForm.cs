@@ -12,7 +12,7 @@ internal sealed class MainForm : Form
 {
     private static readonly Color Back = Color.FromArgb(18, 20, 24);
     private static readonly Color Card = Color.FromArgb(30, 34, 41);
-    private static readonly Color Text1 = Color.White;
+    private static readonly Color Fore = Color.White;
     private static readonly Color Accent = Color.FromArgb(59, 130, 246);
 
     // Quien proyecta mueve el ratón y aparece el botón; a los 3 s se esconde
@@ -25,7 +25,7 @@ internal sealed class MainForm : Form
     private readonly Panel prompt = new Panel { Visible = false, BackColor = Card };
     private readonly Label promptText = new Label
     {
-        ForeColor = Text1,
+        ForeColor = Fore,
         TextAlign = ContentAlignment.MiddleCenter,
         Dock = DockStyle.Fill,
     };
@@ -64,7 +64,7 @@ internal sealed class MainForm : Form
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
         BackColor = Back;
-        ForeColor = Text1;
+        ForeColor = Fore;
         Font = new Font("Segoe UI", 11f);
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(LogicalToDeviceUnits(880), LogicalToDeviceUnits(560));
