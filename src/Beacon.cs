@@ -52,7 +52,7 @@ internal sealed class Beacon : IDisposable
             // Built once per thread: the port and the escaped name don't change while it runs.
             // Escaping keeps a name with spaces as one token of the reply.
             var answer = Encoding.UTF8.GetBytes(
-                $"EDUSHARE 1 {47240} {Uri.EscapeDataString(name)}");
+                $"EDUSHARE 1 {Server.Port} {Uri.EscapeDataString(name)}");
 
             while (true)
             {
