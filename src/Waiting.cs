@@ -77,13 +77,13 @@ internal sealed class Waiting : Control
 
         var muted = Color.FromArgb(180, 186, 196);
         using var body = new Font(Font.FontFamily, Font.Size);
-        using var title = new Font("Segoe UI Semibold", Font.Size * 3.2f);
+        using var large = new Font("Segoe UI Semibold", Font.Size * 3.2f);
         using var small = new Font("Segoe UI", Font.Size * 1.4f);
 
         var lines = new (string text, Font font, Color color, int gap)[]
         {
             (text: Title, font: small, color: muted, gap: 8),
-            (name, title, Color.White, 18),
+            (name, large, Color.White, 18),
             ("En EduShare Emisor (celular, Windows o Linux), elige esta PC en la lista.", body, muted, 6),
             (Addresses.Length > 0
                 ? "Si no aparece, conéctate por su dirección: " + string.Join(" · ", Addresses)
